@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using System.Web.Script.Serialization;
+
+namespace ZalnoLix
+{
+    public partial class LauncherMain : Form
+    {
+        // ── ПРОВЕРКА СТАТУСА серверов (для вкладки главной) ──────────────
+        async void LoadStatus()
+        {
+        try
+{
+        string json = null;
+        string[] statusBases = new string[4]{"http://192.168.0.193:8210/","http://203.0.113.10/","http://203.0.113.10:8000/","https://launcher.example/"};
+        foreach (string statusBase in statusBases)
+        {
+        try
+{
+        json = await DownloadString(statusBase+"api/status?t="+DateTime.UtcNow.Ticks,8000);
+        if (json != null) break;
+}
+        catch {}
+        }
+        {   StatusItem[] tb;
+            if (json != null) tb = (ser.Deserialize<StatusRoot>(json)??new StatusRoot()).services??new StatusItem[0];
+            else tb = new StatusItem[0];
+        statuses = tb; };
+        if (webReady) SendWeb(ser.Serialize(new {type="servers",items=statuses}));
+        else
+{
+        ct s = new ct();
+        s.qw = this;
+        s.ctrls = new List<Control>();
+        foreach (StatusItem a in statuses)
+        {
+        cu p = new cu();
+        p.qy = s;
+        p.row = new Panel(){Width=900,Height=58,Margin=new Padding(6),BackColor=Color.FromArgb(19,19,24)};
+        p.row.Paint += new PaintEventHandler(p.qz);
+        Label b = new Label(){Text="●",ForeColor=(a.up?green:red),Font=new Font("Segoe UI",13),Location=new Point(14,0),Size=new Size(28,58),BackColor=Color.Transparent,TextAlign=ContentAlignment.MiddleCenter};
+        Label c = new Label(){Text=a.name,ForeColor=Color.White,Font=new Font("Segoe UI",10.5F),Location=new Point(46,0),AutoSize=true,BackColor=Color.Transparent};
+        Label d = new Label(){Text=(a.up?"работает":"недоступен"),ForeColor=(a.up?green:red),Font=new Font("Segoe UI",9,FontStyle.Bold),Location=new Point(760,0),AutoSize=true,BackColor=Color.Transparent};
+        d.Location=new Point(p.row.Width-d.Width-20,0);
+        p.row.Controls.Add(b);
+        p.row.Controls.Add(c);
+        p.row.Controls.Add(d);
+        s.ctrls.Add(p.row);
+        }
+        Label q = new Label(){Text="Все сервера работают 24/7 на Dell PowerEdge T30",ForeColor=mute,Font=new Font("Segoe UI",8.5F),Location=new Point(12,4),AutoSize=true,BackColor=Color.Transparent};
+        s.ctrls.Add(q);
+        Invoke(new MethodInvoker(s.qx));
+}
+}
+        catch {}
+        try
+{
+        string newsJson = await DownloadString(baseUrl+"news.json?t="+DateTime.UtcNow.Ticks,10000);
+        news = (ser.Deserialize<NewsRoot>(newsJson)??new NewsRoot()).news??new NewsItem[0];
+        if (webReady) SendWeb(ser.Serialize(new {type="news",items=news}));
+        else
+{
+        cv id = new cv();
+        id.ra = this;
+        id.ctrls = new List<Control>();
+        foreach (NewsItem t in news)
+        {
+        cw card = new cw();
+        card.rc = id;
+        card.cardP = new Panel(){Width=900,Height=112,Margin=new Padding(6),BackColor=Color.FromArgb(19,19,24)};
+        card.cardP.Paint += new PaintEventHandler(card.rd);
+        Label u = new Label(){Text=t.date,ForeColor=Color.FromArgb(200,165,30),Font=new Font("Consolas",8.5F),Location=new Point(18,10),AutoSize=true,BackColor=Color.Transparent};
+        Label v = new Label(){Text=t.title,ForeColor=gold,Font=new Font("Segoe UI",11.5F,FontStyle.Bold),Location=new Point(18,32),AutoSize=true,BackColor=Color.Transparent};
+        Label body = new Label(){Text=t.text,ForeColor=Color.FromArgb(200,200,210),Font=new Font("Segoe UI",9.5F),Location=new Point(18,62),Size=new Size(850,42),BackColor=Color.Transparent};
+        card.cardP.Controls.Add(u);
+        card.cardP.Controls.Add(v);
+        card.cardP.Controls.Add(body);
+        id.ctrls.Add(card.cardP);
+        }
+        Invoke(new MethodInvoker(id.rb));
+}
+}
+        catch {}
+        }
+
+        // ── АВТООБНОВЛЕНИЕ ЛАУНЧЕРА ───────────────────
+        private sealed class UpdateDownload
+        {
+        public string zipFile;
+        public LauncherMain owner;
+        public void OnCompleted(object s, AsyncCompletedEventArgs e)
+        {
+        if (e.Error != null) { owner.SetStatus("Ошибка обновления: "+e.Error.Message); return; }
+        try
+{
+        string folder=Path.Combine(Path.GetTempPath(),"solnoria_upd");
+        if (Directory.Exists(folder)) Directory.Delete(folder,true);
+        ZipFile.ExtractToDirectory(zipFile,folder);
+        string curPath=Application.ExecutablePath;
+        string curDir=Path.GetDirectoryName(curPath);
+        string bat2=Path.Combine(Path.GetTempPath(),"solnoria_update.bat");
+        File.WriteAllText(bat2,
+                   "@echo off\r\n"+
+                   "timeout /t 2 /nobreak >nul\r\n"+
+                   "taskkill /f /im ZalnoLix.exe >nul 2>&1\r\n"+
+                   "taskkill /f /im \"Solnoria Gaming Launcher.exe\" >nul 2>&1\r\n"+
+                   "timeout /t 1 /nobreak >nul\r\n"+
+                   "xcopy /y /e \""+folder+"\\*\" \""+curDir+"\\\" >nul\r\n"+
+                   "start \"\" \""+curPath+"\"\r\n"+
+                   "rd /s /q \""+folder+"\"\r\n"+
+                   "del \"%~f0\"\r\n");
+        var p2=new ProcessStartInfo(bat2){CreateNoWindow=true,UseShellExecute=false};
+        Process.Start(p2);
+        Application.Exit();
+}
+        catch (Exception ex) { owner.SetStatus("Ошибка обновления: "+ex.Message); }
+        }
+        }
+
+        async Task<string> DownloadString(string url,int timeoutMs)
+        {
+        HttpWebRequest rt = (HttpWebRequest)WebRequest.Create(url);
+        rt.Timeout=timeoutMs;
+        rt.ReadWriteTimeout=timeoutMs;
+        rt.Proxy=null;
+        rt.AutomaticDecompression=DecompressionMethods.GZip;
+        WebResponse ru = await rt.GetResponseAsync();
+        using (Stream stream = ru.GetResponseStream())
+        using (MemoryStream memoryStream = new MemoryStream())
+        {
+        stream.CopyTo(memoryStream);
+        string text = Encoding.UTF8.GetString(memoryStream.ToArray());
+        return text;
+        }
+        }
+
+        // ════════════════════════════════════════════════════════════════
+        //  РАННИЙ АПДЕЙТЕР (перед запуском) — скачивает zip, закрывает
+        //  ВСЕ экземпляры, ставит обновление и запускает новую версию
+        // ════════════════════════════════════════════════════════════════
+        async Task EarlyUpdate()
+        {
+        string latest="";
+        foreach (string @base in bases)
+        {
+        try
+{
+        string stext=DownloadStringSync(@base+"launcher-version.json?t="+DateTime.UtcNow.Ticks,4000).TrimStart("\uFEFF".ToCharArray());
+        Dictionary<string,object> d=ser.Deserialize<Dictionary<string,object>>(stext);
+        if (d.ContainsKey("version")) { latest=d["version"].ToString(); break; }
+}
+        catch {}
+        }
+        if (string.IsNullOrEmpty(latest) || latest==VERSION) return;
+        UpdForm upd=new UpdForm(latest);
+        upd.Show();
+        try
+{
+        WebClient sg = new WebClient();
+        sg.Proxy=null;
+        sg.DownloadProgressChanged+=delegate(object s,DownloadProgressChangedEventArgs e)
+        {
+        MethodInvoker mi=delegate(){upd.SetPct(e.ProgressPercentage,"Загрузка "+latest+" — "+e.ProgressPercentage+"%");};
+        try { upd.Invoke(mi); } catch {}
+        };
+        string sh = Path.Combine(Path.GetTempPath(),"solnoria_early_"+latest+".zip");
+        TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+        sg.DownloadFileCompleted += delegate(object s,AsyncCompletedEventArgs e){ done.TrySetResult(e.Error==null); };
+        sg.DownloadFileAsync(new Uri(baseUrl+"launcher/ZalnoLix-"+latest+".zip?v=3.1.0"),sh);
+        await done.Task;
+        upd.SetPct(100,"Распаковка...");
+        string si=Path.Combine(Path.GetTempPath(),"solnoria_early_upd");
+        if (Directory.Exists(si)) Directory.Delete(si,true);
+        ZipFile.ExtractToDirectory(sh,si);
+        string text = Application.ExecutablePath;
+        string text2 = Path.GetDirectoryName(text);
+        string sj = Path.Combine(Path.GetTempPath(),"solnoria_early.bat");
+        File.WriteAllText(sj,
+                   "@echo off\r\n"+
+                   "timeout /t 1 /nobreak >nul\r\n"+
+                   "taskkill /f /im ZalnoLix.exe >nul 2>&1\r\n"+
+                   "taskkill /f /im \"Solnoria Gaming Launcher.exe\" >nul 2>&1\r\n"+
+                   "timeout /t 1 /nobreak >nul\r\n"+
+                   "xcopy /y /e \""+si+"\\*\" \""+text2+"\\\" >nul\r\n"+
+                   "start \"\" \""+text+"\"\r\n"+
+                   "rd /s /q \""+si+"\"\r\n"+
+                   "del \"%~f0\"\r\n");
+        upd.SetPct(100,"Перезапуск...");
+        string fileName=sj;
+        ProcessStartInfo sn=new ProcessStartInfo(fileName){CreateNoWindow=true,UseShellExecute=false};
+        Process.Start(sn);
+        Application.Exit();
+}
+        catch { try{upd.Close();}catch{} }
+        }
+
+        // ── WinMM для записи звука с микрофона ──────────────────────
+        struct WAVEFORMATEX { public short wFormatTag,nChannels; public int nSamplesPerSec,nAvgBytesPerSec; public short nBlockAlign,wBitsPerSample,cbSize; }
+        struct WAVEHDR { public IntPtr lpData; public int dwBufferLength,dwBytesRecorded; public IntPtr dwUser; public int dwFlags,dwLoops,lpNext,reserved; }
+    }
+}

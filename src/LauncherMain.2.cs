@@ -12,7 +12,7 @@ namespace ZalnoLix
             string result = null;
             await System.Threading.Tasks.Task.Run(delegate
             {
-                string[] servers = new string[] { "http://192.168.0.193:8000", "http://203.0.113.10", "http://203.0.113.10:8000", "https://launcher-api.example" };
+                string[] servers = Hosted(new string[] { "http://192.168.0.193:8000", "http://203.0.113.10", "http://203.0.113.10:8000", "https://launcher-api.example" });
                 foreach (var server in servers)
                 {
                     try
@@ -103,7 +103,7 @@ namespace ZalnoLix
                         if (webReady && !IsDisposed && wv != null && wv.CoreWebView2 != null)
                         {
                             string j = await wv.CoreWebView2.ExecuteScriptAsync("(window.__cmds&&window.__cmds.length)?window.__cmds.shift():''");
-                            if (!string.IsNullOrEmpty(j) && j != "\"\"") HandleCmd(ser.Deserialize<string>(j));
+                            if (!string.IsNullOrEmpty(j) && j != "\"\"") OnWebMessage(ser.Deserialize<string>(j));
                         }
                     }
                     catch {}
@@ -125,7 +125,7 @@ namespace ZalnoLix
                 {
                     if (wv == null || wv.CoreWebView2 == null || IsDisposed) return;
                     string j = await wv.CoreWebView2.ExecuteScriptAsync("(window.__cmds&&window.__cmds.length)?window.__cmds.shift():''");
-                    if (!string.IsNullOrEmpty(j) && j != "\"\"") HandleCmd(ser.Deserialize<string>(j));
+                    if (!string.IsNullOrEmpty(j) && j != "\"\"") OnWebMessage(ser.Deserialize<string>(j));
                 }
                 catch {}
                 await System.Threading.Tasks.Task.Delay(250);

@@ -28,7 +28,7 @@ namespace ZalnoLix
                         // result depends on the page being ready.
                         SendManifest();
                         SendVer();
-                        CheckSession();
+                        RestoreSession();
                         break;
                     case "authlogin":
                         AuthRequest("login", ser.Serialize(new
@@ -239,7 +239,7 @@ namespace ZalnoLix
                             // submit/done refer to, and the ZIP must upload before anything else
                             // is sent.
                             string sid = d["sid"].ToString();
-                            if (!await UploadSubmitFile(uplZip, sid, System.IO.Path.GetFileName(uplZip), tok))
+                            if (!await SubmitFile(uplZip, sid, System.IO.Path.GetFileName(uplZip), tok))
                             {
                                 SendWeb(ser.Serialize(new { type = "submitdone", ok = false, err = "Не удалось загрузить архив" }));
                                 break;
@@ -252,7 +252,7 @@ namespace ZalnoLix
                                 foreach (string shot in uplShots.Split('|'))
                                 {
                                     if (File.Exists(shot))
-                                        await UploadSubmitFile(shot, sid, System.IO.Path.GetFileName(shot), tok);
+                                        await SubmitFile(shot, sid, System.IO.Path.GetFileName(shot), tok);
                                 }
                             }
                             await AuthPost("submit/done", ser.Serialize(new
@@ -431,7 +431,7 @@ namespace ZalnoLix
                             bool on = msg.ContainsKey("on") && (bool)msg["on"];
                             // Room and host are overwritten on every message, including "off".
                             scrRoom = msg.ContainsKey("room") ? msg["room"].ToString() : "";
-                            scrHost = msg.ContainsKey("host") ? msg["host"].ToString() : "http://203.0.113.10";
+                            scrHost = msg.ContainsKey("host") ? msg["host"].ToString() : Hosted("http://203.0.113.10")[0];
                             // The timer is created once and reused. The Tick handler is attached
                             // only at creation, so repeated "on" messages never add it twice.
                             if (on && scrTimer == null)

@@ -21,7 +21,7 @@ namespace ZalnoLix
         /// </summary>
         async void Form_Shown(object sender, EventArgs e)
         {
-            string startTab = "", startGame = "";
+            string startTab = "lib", startGame = "";
             // Arguments are lowercased before matching, so both prefixes are case-insensitive and
             // a later duplicate overwrites an earlier one.
             foreach (var a in cliArgs)
@@ -50,7 +50,7 @@ namespace ZalnoLix
             // вебвью создаём только когда уже знаем — ставить обновление или нет
             wv = new WebView2 { Dock = DockStyle.Fill, Visible = false, BackColor = bg };
             Controls.Add(wv); wv.BringToFront();
-            await InitWeb();
+            await DoWebReady();
             await Init();
             // The start tab goes to the page only when the web view finished initialising.
             // SwitchTab below runs either way.
@@ -89,7 +89,7 @@ namespace ZalnoLix
             Controls.Add(titleBar);
 
             winBtns = new Panel { Size = new Size(160, 50) };
-            Button bMin = WinBtn("−"), bMax = WinBtn("□"), bX = WinBtn("✕"); bX.ForeColor = Color.FromArgb(220, 70, 0);
+            WinBtn bMin = GoldWinBtn("−", null), bMax = GoldWinBtn("□", null), bX = GoldWinBtn("✕", null); bX.ForeColor = Color.FromArgb(220, 70, 0);
             bMin.Location = new Point(0, 0); bMax.Location = new Point(55, 0); bX.Location = new Point(110, 0);
             bMin.Click += delegate { WindowState = FormWindowState.Minimized; };
             bMax.Click += delegate { WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; };
@@ -193,8 +193,8 @@ namespace ZalnoLix
             // The list tracks the sidebar, leaving 70 px for the heading and padding.
             pageLib.Resize += delegate { side.Height = pageLib.Height - 32; gameList.Height = side.Height - 70; };
             Label wl = Label("БИБЛИОТЕКА ИГР", SmallC, fgI, false, -1, 14, new Point(16, 2)); side.Controls.Add(wl);
-            gameList = new GameList { Location = new Point(10, 26), Size = new Size(340, side.Height - 70) };
-            gameList.ItemDrawRequested += GameList_ItemDrawRequested;
+            gameList = new DoubleBufferedListBox { Location = new Point(10, 26), Size = new Size(340, side.Height - 70) };
+            gameList.DrawItem += List_DrawItem;
             gameList.SelectedIndexChanged += delegate { SelectGame(gameList.SelectedItem as GameInfo); };
             side.Controls.Add(gameList);
             // тёмный легаси-скроллбар с оранжевым ползунком
@@ -208,7 +208,7 @@ namespace ZalnoLix
             detail = new Panel { Location = new Point(374, 0), Size = new Size(pageLib.Width - 374 - 18, pageLib.Height) };
             pageLib.Resize += delegate { detail.Size = new Size(pageLib.Width - 374 - 18, pageLib.Height); };
             pageLib.Controls.Add(side);
-            banner = new Banner { Location = new Point(healthCardW + 12, 16), Size = new Size(bannerW, bannerH) };
+            banner = new BannerPanel { Location = new Point(healthCardW + 12, 16), Size = new Size(bannerW, bannerH) };
             detail.Controls.Add(banner);
             // стальной gradient-border баннера
             detail.Paint += delegate(object s, PaintEventArgs e)
@@ -298,7 +298,7 @@ namespace ZalnoLix
             // Setting the index raises SelectedIndexChanged, which runs SelectGame for the first
             // game.
             if (games.Count > 0) gameList.SelectedIndex = 0;
-            LoadNewsAndServers();
+            LoadStatus();
             CheckLauncherUpdate();
         }
 

@@ -24,7 +24,7 @@ namespace ZalnoLix
         try
 {
         string json = null;
-        string[] statusBases = new string[4]{"http://192.168.0.193:8210/","http://203.0.113.10/","http://203.0.113.10:8000/","https://launcher.example/"};
+        string[] statusBases = Hosted(new string[4]{"http://192.168.0.193:8210/","http://203.0.113.10/","http://203.0.113.10:8000/","https://launcher.example/"});
         foreach (string statusBase in statusBases)
         {
         try

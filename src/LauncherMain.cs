@@ -17,7 +17,7 @@ namespace ZalnoLix
     {
         private async Task VoiceConnect(string room)
         {
-            string[] urls = new string[] { "ws://192.168.0.193/voice", "ws://203.0.113.47/voice" };
+            string[] urls = Hosted(new string[] { "ws://192.168.0.193/voice", "ws://203.0.113.47/voice" });
             foreach (string url in urls)
             {
                 try
@@ -128,7 +128,7 @@ namespace ZalnoLix
                     return false;
                 }
 
-                string[] servers = new string[] { "http://192.168.0.193:8000", "http://203.0.113.47", "http://203.0.113.47:8000", "https://games-portal.example" };
+                string[] servers = Hosted(new string[] { "http://192.168.0.193:8000", "http://203.0.113.47", "http://203.0.113.47:8000", "https://games-portal.example" });
                 foreach (string server in servers)
                 {
                     try
@@ -189,7 +189,7 @@ namespace ZalnoLix
             string result = null;
             await Task.Run(() =>
             {
-                string[] servers = new string[] { "http://192.168.0.193:8000", "http://203.0.113.47", "http://203.0.113.47:8000", "https://games-portal.example" };
+                string[] servers = Hosted(new string[] { "http://192.168.0.193:8000", "http://203.0.113.47", "http://203.0.113.47:8000", "https://games-portal.example" });
                 foreach (string server in servers)
                 {
                     try
@@ -265,7 +265,7 @@ namespace ZalnoLix
                 }
 
                 authToken = saved["token"].ToString();
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://203.0.113.47:8000/api/auth/me");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Hosted("http://203.0.113.47:8000/api/auth/me")[0]);
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 request.Timeout = 8000;
@@ -292,7 +292,7 @@ namespace ZalnoLix
             try
             {
                 Dictionary<string, object> session = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(SessionFile()));
-                await AuthRequestCheck(session.ContainsKey("token") ? session["token"].ToString() : "");
+                await CheckAuth(session.ContainsKey("token") ? session["token"].ToString() : "");
             }
             catch
             {

@@ -100,7 +100,7 @@ namespace ZalnoLix.Tests
         // Whether a message of this type comes within the time limit.
         public bool Comes(string type, int ms) { try { Next(type, null, ms); return true; } catch (TimeoutException) { return false; } }
 
-        public bool Exited { get { return p.HasExited; } }
+        public bool WaitExit(int ms) { return p.WaitForExit(ms); }
 
         public void Dispose() { try { if (!p.HasExited) p.Kill(); p.WaitForExit(5000); } catch { } }
     }

@@ -26,7 +26,8 @@ namespace ZalnoLix.Tests
             using (var l = new Launcher())
             {
                 l.Send(new { cmd = "ready" });
-                var manifest = l.Next("manifest");
+                // Init sends the library again once it has loaded, when "ready" came first.
+                var manifest = l.Next("manifest", m => ((ICollection)m["games"]).Count > 0);
                 Assert.Contains("nebula", ((IEnumerable)manifest["games"]).Cast<System.Collections.Generic.Dictionary<string, object>>().Select(g => (string)g["id"]));
                 Assert.Equal("3.1.0", l.Next("ver")["ver"]);
                 var auth = l.Next("auth");
@@ -41,8 +42,11 @@ namespace ZalnoLix.Tests
             {
                 l.Send(new { cmd = "nosuchcommand" });
                 l.Send("{not json");
+                l.Send(new { cmd = "dragstart" });
                 l.Send(new { cmd = "voicetoken" });
                 Assert.Equal("", l.Next("vctoken")["token"]);
+                l.Send(new { cmd = "close" });
+                Assert.True(l.WaitExit(15000));
             }
         }
     }

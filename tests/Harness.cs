@@ -83,7 +83,7 @@ namespace ZalnoLix.Tests
         public void Send(object cmd) { Send(Json.Serialize(cmd)); }
         public void Send(string line) { p.StandardInput.WriteLine(line); p.StandardInput.Flush(); }
 
-        // The next message of this type (and matching where) within the time limit; others are skipped.
+        // The next message of this type (any type when null, and matching where) within the time limit; others are skipped.
         public Dictionary<string, object> Next(string type, Func<Dictionary<string, object>, bool> where = null, int ms = 30000)
         {
             var until = DateTime.UtcNow.AddMilliseconds(ms);
@@ -92,7 +92,7 @@ namespace ZalnoLix.Tests
             {
                 Dictionary<string, object> m;
                 try { m = Json.Deserialize<Dictionary<string, object>>(line); } catch { continue; }
-                if (m != null && m.ContainsKey("type") && (string)m["type"] == type && (where == null || where(m))) return m;
+                if (m != null && m.ContainsKey("type") && (type == null || (string)m["type"] == type) && (where == null || where(m))) return m;
             }
             throw new TimeoutException("no '" + type + "' message");
         }

@@ -16,6 +16,8 @@ namespace ZalnoLix.Tests
     public sealed class ServerFixture : IDisposable
     {
         public static readonly string Root = FindRoot();
+        // The server's STUB_DATA: files a test puts here win over its data while they are there.
+        public static readonly string Overlay = Path.Combine(Path.GetTempPath(), "zl-overlay-" + Guid.NewGuid().ToString("N"));
         readonly Process server;
 
         static string FindRoot()
@@ -28,7 +30,10 @@ namespace ZalnoLix.Tests
         public ServerFixture()
         {
             string dll = Path.Combine(Root, "stubs", "server", "bin", "Debug", "net10.0", "server.dll");
-            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            Directory.CreateDirectory(Path.Combine(Overlay, "www"));
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.EnvironmentVariables["STUB_DATA"] = Overlay;
+            server = Process.Start(psi);
             server.OutputDataReceived += delegate { };
             server.ErrorDataReceived += delegate { };
             server.BeginOutputReadLine(); server.BeginErrorReadLine();
@@ -40,7 +45,7 @@ namespace ZalnoLix.Tests
             try { using (var c = new TcpClient()) { c.Connect("127.0.0.1", port); return true; } } catch { return false; }
         }
 
-        public void Dispose() { try { server.Kill(); } catch { } }
+        public void Dispose() { try { server.Kill(); Directory.Delete(Overlay, true); } catch { } }
     }
 
     [CollectionDefinition("server")]

@@ -134,7 +134,14 @@ namespace ZalnoLix
                 bmp.Save(ms, ImageFormat.Jpeg);
                 byte[] jpg = ms.ToArray();
                 string url = scrHost + "/api/screen/" + scrRoom;
-                Task.Run(() => { try { using (var wc = new WebClient { Proxy = null }) wc.UploadData(url, "POST", jpg); } catch { } });
+                // Asynchronous, so waiting uploads hold no pool threads (under mono, blocked ones starve the rest).
+                try
+                {
+                    var wc = new WebClient { Proxy = null };
+                    wc.UploadDataCompleted += delegate { wc.Dispose(); };
+                    wc.UploadDataAsync(new Uri(url), "POST", jpg);
+                }
+                catch { }
             }
         }
     }

@@ -43,7 +43,7 @@ namespace ZalnoLix.Tests
                 {
                     // The restart script cannot be started here, so the launcher carries on to its version check.
                     l.Next("ver", m => (string)m["latest"] == "3.2.0");
-                    Assert.False(l.Exited);
+                    Assert.False(l.WaitExit(0));
                     Unpacked(l, "solnoria_early_upd", "solnoria_early.bat");
                     l.Send(new { cmd = "update" });
                     l.Next("status", m => ((string)m["text"]).StartsWith("Ошибка обновления")); // the script again

@@ -102,10 +102,10 @@ namespace ZalnoLix
             winBtns.Controls.Add(closeB2);
             titleBar.Controls.Add(winBtns);
 
-            // The bar's right edge is kept 60 px clear. At a width of 1400 the buttons start at
-            // 1400 - 150 - 60 = 1190.
+            // The buttons end at the bar's right edge, just right of the gear and separator. At a
+            // width of 1400 they start at 1400 - 150 = 1250.
             Action placeWin = delegate {
-                winBtns.Location = new Point(titleBar.Width - winBtns.Width - 60, 0);
+                winBtns.Location = new Point(titleBar.Width - winBtns.Width, 0);
             };
             titleBar.Resize += delegate { placeWin(); };
             // Resize only fires on a later size change, so the first placement is done here
@@ -212,8 +212,8 @@ namespace ZalnoLix
             gameList.GotFocus += delegate { gameList.Invalidate(); };
             side.Controls.Add(libBase);
             side.Controls.Add(gameList);
-            // Earlier-added siblings sit above later ones in z-order, so decor draws over side and
-            // the detail controls where they overlap.
+            // Earlier-added siblings sit above later ones in z-order; decor is sent to the back
+            // below, so the detail controls draw over it where they overlap.
             pageLib.Controls.Add(decor);
             pageLib.Controls.Add(side);
             // The list height tracks the page, so a page 850 tall gives a list of 676. The
@@ -254,9 +254,10 @@ namespace ZalnoLix
             showAllBtn.LinkClicked += delegate { OpenAllShots(); };
             for (int i = 0; i < 3; i++) {
                 int idx = i; // capture for click handler
-                // The slots sit at x = 408, 670 and 932, each 250 wide with a 12 px gap.
+                // The slots sit at x = 408, 638 and 868, each 218 wide with a 12 px gap, between
+                // the arrows.
                 shotBoxes[i] = new PictureBox {
-                    Location = new Point(408 + i * 262, 490), Size = new Size(250, 150),
+                    Location = new Point(408 + i * 230, 490), Size = new Size(218, 150),
                     SizeMode = PictureBoxSizeMode.StretchImage, BackColor = Color.FromArgb(24, 24, 30),
                     Cursor = Cursors.Hand
                 };
@@ -323,6 +324,7 @@ namespace ZalnoLix
             pageLib.Controls.Add(shareBtn);
             pageLib.Controls.Add(prog);
             pageLib.Controls.Add(info);
+            decor.SendToBack();
 
             // News page
             pageNews = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
@@ -359,7 +361,7 @@ namespace ZalnoLix
             };
             gdiStatus.Paint += delegate(object s, PaintEventArgs e) {
                 Graphics g = e.Graphics;
-                using (SolidBrush b = new SolidBrush(Color.FromArgb(255, 212, 0, 50))) {
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(50, 255, 212, 0))) {
                     g.FillRectangle(b, 0, 0, Width, 1);
                 }
             };
@@ -405,11 +407,11 @@ namespace ZalnoLix
             gdiStatus.Controls.Add(verL);
 
             gdiStatus.Resize += delegate {
-                // Brand and tagline are placed around the centre. At a width of 1400, cLab sits at
-                // 670, gLab at 702 and verL at 1190.
+                // The brand is placed around the centre and the tagline ends 20 px left of verL. At
+                // a width of 1400, cLab sits at 670, gLab at 702 and verL at 1190.
                 cLab.Location = new Point((gdiStatus.Width / 2) - 30, 6);
                 gLab.Location = new Point((gdiStatus.Width / 2) + 2, 30);
-                tagline.Location = new Point(0, 0);
+                tagline.Location = new Point(gdiStatus.Width - 230 - tagline.Width, 19);
                 verL.Location = new Point(gdiStatus.Width - 210, 0);
             };
 

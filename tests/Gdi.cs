@@ -11,22 +11,29 @@ namespace ZalnoLix.Tests
     {
         public static readonly string Data = Path.Combine(Path.GetTempPath(), "zl-gdi-" + Guid.NewGuid().ToString("N"));
         public LauncherMain Form;
-        readonly Thread thread;
+        // Mono's WindowsFormsSynchronizationContext posts every await's continuation to the first UI
+        // thread it met, so all windows of this process live on one shared UI thread.
+        static Control host;
 
         static Gdi()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
             Environment.SetEnvironmentVariable("WEBVIEW2_STANDIN", "0");
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json"), "{\"host\":\"127.0.0.1\"}");
+            var ready = new ManualResetEventSlim();
+            Control c = null;
+            var t = new Thread(() => { c = new Control(); c.CreateControl(); ready.Set(); Application.Run(); });
+            t.SetApartmentState(ApartmentState.STA);
+            t.IsBackground = true;
+            t.Start();
+            ready.Wait();
+            host = c;
         }
 
         public Gdi(params string[] args)
         {
             var shown = new ManualResetEventSlim();
-            thread = new Thread(() => { Form = new LauncherMain(args); Form.Shown += delegate { shown.Set(); }; Application.Run(Form); });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
+            host.Invoke((MethodInvoker)(() => { Form = new LauncherMain(args); Form.Shown += delegate { shown.Set(); }; Form.Show(); }));
             shown.Wait(30000);
         }
 
@@ -45,6 +52,6 @@ namespace ZalnoLix.Tests
             return false;
         }
 
-        public void Dispose() { try { Ui(() => Form.Close()); thread.Join(5000); } catch { } }
+        public void Dispose() { try { Ui(() => Form.Close()); } catch { } }
     }
 }

@@ -51,9 +51,9 @@ namespace ZalnoLix
         p.row = new Panel(){Width=900,Height=58,Margin=new Padding(6),BackColor=Color.FromArgb(19,19,24)};
         p.row.Paint += new PaintEventHandler(p.qz);
         Label b = new Label(){Text="●",ForeColor=(a.up?green:red),Font=new Font("Segoe UI",13),Location=new Point(14,0),Size=new Size(28,58),BackColor=Color.Transparent,TextAlign=ContentAlignment.MiddleCenter};
-        Label c = new Label(){Text=a.name,ForeColor=Color.White,Font=new Font("Segoe UI",10.5F),Location=new Point(46,19),AutoSize=true,BackColor=Color.Transparent};
+        Label c = new Label(){Text=a.name,ForeColor=Color.White,Font=new Font("Segoe UI",10.5F),Location=new Point(46,0),AutoSize=true,BackColor=Color.Transparent};
         Label d = new Label(){Text=(a.up?"работает":"недоступен"),ForeColor=(a.up?green:red),Font=new Font("Segoe UI",9,FontStyle.Bold),Location=new Point(760,0),AutoSize=true,BackColor=Color.Transparent};
-        d.Location=new Point(p.row.Width-d.Width-20,19);
+        d.Location=new Point(p.row.Width-d.Width-20,0);
         p.row.Controls.Add(b);
         p.row.Controls.Add(c);
         p.row.Controls.Add(d);

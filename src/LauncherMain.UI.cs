@@ -407,11 +407,11 @@ namespace ZalnoLix
             gdiStatus.Controls.Add(verL);
 
             gdiStatus.Resize += delegate {
-                // The brand is placed around the centre and the tagline ends 20 px left of verL. At
-                // a width of 1400, cLab sits at 670, gLab at 702 and verL at 1190.
+                // Brand and tagline are placed around the centre. At a width of 1400, cLab sits at
+                // 670, gLab at 702 and verL at 1190.
                 cLab.Location = new Point((gdiStatus.Width / 2) - 30, 6);
                 gLab.Location = new Point((gdiStatus.Width / 2) + 2, 30);
-                tagline.Location = new Point(gdiStatus.Width - 230 - tagline.Width, 19);
+                tagline.Location = new Point(0, 0);
                 verL.Location = new Point(gdiStatus.Width - 210, 0);
             };
 

@@ -109,6 +109,7 @@ namespace ZalnoLix
             if (g.type == "game" || g.type == "mod")
             {
                 if (!IsInstalled(g) || File.ReadAllText(Path.Combine(dir, ".version")) != g.version) { DownloadGame(g); return; }
+                if (string.IsNullOrEmpty(g.exe)) { SetStatus("Установлено: " + g.name); return; }
                 try
                 {
                     Process.Start(new ProcessStartInfo(Path.Combine(dir, g.exe)) { WorkingDirectory = dir, UseShellExecute = false });
@@ -160,9 +161,9 @@ namespace ZalnoLix
             GameInfo g = games[selected];
             bool ins = (g.type == "game" || g.type == "mod") && IsInstalled(g);
             if (g.type == "game" || g.type == "mod")
-                playBtn.Text = !ins ? "УСТАНОВИТЬ" : File.ReadAllText(Path.Combine(gamesDir, g.id, ".version")) != g.version ? "ОБНОВИТЬ" : "ИГРАТЬ";
+                playBtn.Text = !ins ? "УСТАНОВИТЬ" : File.ReadAllText(Path.Combine(gamesDir, g.id, ".version")) != g.version ? "ОБНОВИТЬ" : string.IsNullOrEmpty(g.exe) ? "УСТАНОВЛЕНО" : "ИГРАТЬ";
             else playBtn.Text = g.type == "server" ? "ПОДКЛЮЧИТЬСЯ" : g.type == "browser" ? "ОТКРЫТЬ" : "СКОРО";
-            playBtn.Enabled = g.type != "soon";
+            playBtn.Enabled = g.type != "soon" && playBtn.Text != "УСТАНОВЛЕНО";
             folderBtn.Visible = ins;
             shareBtn.Visible = !ins;
             info.Installed = ins;
@@ -179,7 +180,9 @@ namespace ZalnoLix
         {
             if (selected < 0) return;
             GameInfo g = games[selected];
-            string link = g.url ?? (baseUrl + "games/" + g.id + ".zip");
+            // game/mod: its zip; browser: its address; server: the address its play button joins; soon: none yet.
+            string link = g.type == "soon" ? null : g.type != "server" ? g.url ?? (baseUrl + "games/" + g.id + ".zip") : IsServerAddress(g.addr ?? "") ? "steam://connect/" + g.addr : null;
+            if (link == null) { SetStatus("Ссылки пока нет"); return; }
             try { Clipboard.SetText(link); SetStatus("Ссылка скопирована: " + link); } catch { }
         }
 

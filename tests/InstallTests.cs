@@ -84,8 +84,15 @@ namespace ZalnoLix.Tests
                     l.Send(new { cmd = "select", id = id });
                     l.Send(new { cmd = "action" });
                 }
-                // Nothing for "soon"; the installed mod has no exe to start.
-                Assert.StartsWith("Не удалось запустить: ", (string)l.Next("status")["text"]);
+                // Nothing for "soon"; the installed mod names no exe, so nothing is started.
+                Assert.Equal("Установлено: Nebula: Звёздный пак", l.Next("status")["text"]);
+                foreach (string id in new[] { "arena", "ember", "nebula" })
+                {
+                    l.Send(new { cmd = "select", id = id });
+                    l.Send(new { cmd = "share" });
+                }
+                Assert.Equal(new[] { "Ссылка скопирована: steam://connect/127.0.0.1:27015", "Ссылки пока нет", "Ссылка скопирована: http://127.0.0.1:8000/games/nebula.zip" },
+                    Enumerable.Range(0, 3).Select(i => (string)l.Next("status")["text"]));
                 Assert.True(Until(() => new[] { "steam://connect/127.0.0.1:27015", "play/skyline.html", "trailer/nebula.html" }.All(Read(log).Contains)));
             }
         }

@@ -29,7 +29,7 @@ namespace ZalnoLix
             gDesc.Text = g.desc ?? "";
             banner.Photo = null;
             string u = baseUrl + (g.banner ?? ("shots/" + g.id + ".png"));
-            Task.Run(() => { Image img = LoadImageCached(u); if (img != null && selected == idx) banner.BeginInvoke((MethodInvoker)delegate { banner.Photo = img; banner.Invalidate(); }); });
+            Task.Run(() => { Image img = LoadImageCached(u); if (img != null) banner.BeginInvoke((MethodInvoker)delegate { if (selected == idx) { banner.Photo = img; banner.Invalidate(); } }); });
             FillShots();
             info.Game = g;
             SyncPlayButton();
@@ -47,7 +47,7 @@ namespace ZalnoLix
                 box.Image = null;
                 if (pos >= shots.Length) continue;
                 string u = baseUrl + shots[pos];
-                Task.Run(() => { Image img = LoadImageCached(u); if (img != null && sel == selected && start == shotStart) box.BeginInvoke((MethodInvoker)delegate { box.Image = img; }); });
+                Task.Run(() => { Image img = LoadImageCached(u); if (img != null) box.BeginInvoke((MethodInvoker)delegate { if (sel == selected && start == shotStart) box.Image = img; }); });
             }
         }
 

@@ -48,11 +48,21 @@ namespace ZalnoLix.Tests
         [Fact]
         public void GameArgumentPreselects()
         {
+            // The first game's shots are in the shot cache, so their loads finish at once.
+            using (var w = new Gdi())
+            {
+                var boxes = w.Get<PictureBox[]>("shotBoxes");
+                Assert.True(w.Until(() => boxes.All(b => b.Image != null)));
+            }
             using (var w = new Gdi("/game=arena"))
             {
                 Assert.True(w.Until(() => w.Get<int>("selected") == 2));
                 Assert.Equal("Арена 24/7", w.Get<Label>("gTitle").Text);
                 Assert.Equal("ПОДКЛЮЧИТЬСЯ", w.Get<RoundButton>("playBtn").Text);
+                var boxes = w.Get<PictureBox[]>("shotBoxes");
+                Assert.True(w.Until(() => boxes[1].Image != null && w.Get<BannerPanel>("banner").Photo != null));
+                System.Threading.Thread.Sleep(1000);
+                Assert.Null(w.Ui(() => boxes[2].Image));
             }
         }
 

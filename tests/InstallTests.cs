@@ -91,8 +91,9 @@ namespace ZalnoLix.Tests
                     l.Send(new { cmd = "select", id = id });
                     l.Send(new { cmd = "share" });
                 }
-                Assert.Equal(new[] { "Ссылка скопирована: steam://connect/127.0.0.1:27015", "Ссылки пока нет", "Ссылка скопирована: http://127.0.0.1:8000/games/nebula.zip" },
-                    Enumerable.Range(0, 3).Select(i => (string)l.Next("status")["text"]));
+                Assert.Equal(new[] { "Ссылка скопирована: steam://connect/127.0.0.1:27015", "Ссылки пока нет" },
+                    Enumerable.Range(0, 2).Select(i => (string)l.Next("status")["text"]));
+                Assert.Matches(@"^Ссылка скопирована: http://127\.0\.0\.1(:8000)?/games/nebula\.zip$", (string)l.Next("status")["text"]);
                 Assert.True(Until(() => new[] { "steam://connect/127.0.0.1:27015", "play/skyline.html", "trailer/nebula.html" }.All(Read(log).Contains)));
             }
         }

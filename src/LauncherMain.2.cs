@@ -39,7 +39,7 @@ namespace ZalnoLix
             });
             try
             {
-                var d = ser.Deserialize<Dictionary<string, object>>(result ?? "{}");
+                var d = ParseReply(result ?? "{}");
                 bool ok = d.ContainsKey("ok") && (bool)d["ok"];
                 string user = (ok && d.ContainsKey("user")) ? d["user"].ToString() : "";
                 if (ok) authUser = user;

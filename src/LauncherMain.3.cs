@@ -229,7 +229,7 @@ namespace ZalnoLix
                             }
                             SendWeb(ser.Serialize(new { type = "submitprog", stage = "start" }));
                             string res = await AuthPost("submit/new", ser.Serialize(new { token = tok }));
-                            var d = ser.Deserialize<Dictionary<string, object>>(res);
+                            var d = ParseReply(res);
                             if (d == null || !d.ContainsKey("sid"))
                             {
                                 SendWeb(ser.Serialize(new { type = "submitdone", ok = false, err = "Сервер недоступен" }));
@@ -255,7 +255,7 @@ namespace ZalnoLix
                                         await SubmitFile(shot, sid, System.IO.Path.GetFileName(shot), tok);
                                 }
                             }
-                            await AuthPost("submit/done", ser.Serialize(new
+                            var done = ParseReply(await AuthPost("submit/done", ser.Serialize(new
                             {
                                 token = tok,
                                 sid = sid,
@@ -265,7 +265,12 @@ namespace ZalnoLix
                                 gver = msg.ContainsKey("gver") ? msg["gver"].ToString() : "",
                                 gexe = msg.ContainsKey("gexe") ? msg["gexe"].ToString() : "",
                                 arch = msg.ContainsKey("arch") ? msg["arch"].ToString() : "32"
-                            }));
+                            })));
+                            if (!(done.ContainsKey("ok") && (bool)done["ok"]))
+                            {
+                                SendWeb(ser.Serialize(new { type = "submitdone", ok = false, err = done.ContainsKey("err") ? done["err"].ToString() : "Сервер недоступен" }));
+                                break;
+                            }
                             // The picked files are cleared only after the full sequence. Every
                             // early break above keeps them, so the user can resubmit without
                             // picking again.

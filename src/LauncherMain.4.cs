@@ -83,8 +83,8 @@ namespace ZalnoLix
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 Art.DrawCoconut(e.Graphics, new Rectangle(14, 11, 28, 28), true, 255);
-                TextRenderer.DrawText(e.Graphics, "SOLNORIA", new System.Drawing.Font("Segoe UI", 13, FontStyle.Bold), new Point(50, 4), yellow);
-                TextRenderer.DrawText(e.Graphics, "GAMING", new System.Drawing.Font("Segoe UI", 11, FontStyle.Bold), new Point(114, 7), fgI);
+                using (var f1 = new System.Drawing.Font("Segoe UI", 13, FontStyle.Bold)) TextRenderer.DrawText(e.Graphics, "SOLNORIA", f1, new Point(50, 4), yellow);
+                using (var f2 = new System.Drawing.Font("Segoe UI", 11, FontStyle.Bold)) TextRenderer.DrawText(e.Graphics, "GAMING", f2, new Point(114, 7), fgI);
             };
             Controls.Add(titleBar);
 
@@ -119,7 +119,7 @@ namespace ZalnoLix
             logo.Paint += (s, e) => {
                 e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-                e.Graphics.FillEllipse(new SolidBrush(logoBrand), -2, -2, 56 + 4, 56 + 4);
+                using (var ring = new SolidBrush(logoBrand)) e.Graphics.FillEllipse(ring, -2, -2, 56 + 4, 56 + 4);
                 var fb = new System.Drawing.Font("Segoe UI", 14, FontStyle.Bold);
                 var fg2 = new System.Drawing.Font("Segoe UI", 12, FontStyle.Bold);
                 int w1 = (int)e.Graphics.MeasureString("SOLNORIA ", fb).Width;
@@ -129,12 +129,14 @@ namespace ZalnoLix
                 float tx = (logo.Width - sz.Width) / 2f, ty = (logo.Height - lh) / 2f - 0.5f;
                 // Four one-pixel offset copies in the background colour form an outline behind the
                 // coloured text.
+                using (var outline = new SolidBrush(logoBrand))
                 foreach (int[] d in new int[][] { new int[] { -1, 0 }, new int[] { 1, 0 }, new int[] { 0, -1 }, new int[] { 0, 1 } })
-                    e.Graphics.DrawString(bt, fb, new SolidBrush(logoBrand), tx + d[0], ty + d[1]);
-                e.Graphics.DrawString("SOLNORIA ", fb, new SolidBrush(yellow), tx, ty);
+                    e.Graphics.DrawString(bt, fb, outline, tx + d[0], ty + d[1]);
+                using (var sol = new SolidBrush(yellow)) e.Graphics.DrawString("SOLNORIA ", fb, sol, tx, ty);
                 // GAMING starts at the measured width of "SOLNORIA " including the space. It drops
                 // 2 px because its font is smaller.
-                e.Graphics.DrawString("GAMING", fg2, new SolidBrush(fg), tx + w1, ty + 2);
+                using (var gam = new SolidBrush(fg)) e.Graphics.DrawString("GAMING", fg2, gam, tx + w1, ty + 2);
+                fb.Dispose(); fg2.Dispose();
             };
             topNav.Controls.Add(logo);
             // горные склоны + парящий коко на всю шапку
@@ -304,7 +306,7 @@ namespace ZalnoLix
 
         /// <summary>
         /// Rebuilds the detail panel from scratch on every selection. The shared banner is re-added
-        /// first so it stays the bottom control.
+        /// and sent to the back at the end so it stays the bottom control.
         /// </summary>
         void SelectGame(GameInfo g)
         {
@@ -323,11 +325,11 @@ namespace ZalnoLix
             Task.Run(() => {
                 try { var img = LoadImageCached(u);
                     if (img == null) return;
-                    banner.Invoke((MethodInvoker)delegate { banner.Photo = img; banner.Invalidate(); });
+                    banner.Invoke((MethodInvoker)delegate { if (curDetailGame == g) { banner.Photo = img; banner.Invalidate(); } });
                 } catch { }
             });
 
-            var detR = new RoundPanel { Location = new Point(162, 330), Size = new Size(banner.Width - 346 + 4, banner.Height - 272), FillColor = Color.FromArgb(16, 12, 9, 200), Radius = 12 };
+            var detR = new RoundPanel { Location = new Point(162, 330), Size = new Size(banner.Width - 346 + 4, banner.Height - 272), FillColor = Color.FromArgb(200, 16, 12, 9), Radius = 12 };
             detR.Paint += delegate(object s, PaintEventArgs e) { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 using (var path = Art.Round(new Rectangle(0, 0, detR.Width - 1, detR.Height - 1), 12))
                 using (var pen = new Pen(Color.FromArgb(45, 255, 212, 0), 1f)) e.Graphics.DrawPath(pen, path); };
@@ -346,6 +348,7 @@ namespace ZalnoLix
             if (!Directory.Exists(Path.Combine(gamesDir, g.id)))
             { if (g.id == "lounge") DownloadGame(g); else SetStatus("Готов к запуску: " + g.name); }
             SyncPlayButton();
+            banner.SendToBack();
         }
     }
 }

@@ -136,7 +136,10 @@ namespace ZalnoLix
         rt.ReadWriteTimeout=timeoutMs;
         rt.Proxy=null;
         rt.AutomaticDecompression=DecompressionMethods.GZip;
-        WebResponse ru = await rt.GetResponseAsync();
+        // Timeout does not cover an asynchronous request, so the wait for the answer is cut here.
+        Task<WebResponse> rv = rt.GetResponseAsync();
+        if (await Task.WhenAny(rv,Task.Delay(timeoutMs)) != rv) rt.Abort();
+        WebResponse ru = await rv;
         using (Stream stream = ru.GetResponseStream())
         using (MemoryStream memoryStream = new MemoryStream())
         {
@@ -179,7 +182,7 @@ namespace ZalnoLix
         TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
         sg.DownloadFileCompleted += delegate(object s,AsyncCompletedEventArgs e){ done.TrySetResult(e.Error==null); };
         sg.DownloadFileAsync(new Uri(baseUrl+"launcher/ZalnoLix-"+latest+".zip?v=3.1.0"),sh);
-        await done.Task;
+        if (!await done.Task) { upd.Close(); return; }
         upd.SetPct(100,"Распаковка...");
         string si=Path.Combine(Path.GetTempPath(),"solnoria_early_upd");
         if (Directory.Exists(si)) Directory.Delete(si,true);

@@ -263,7 +263,7 @@ namespace ZalnoLix
                 };
                 // The slot shows shot shotStart + idx. A click on a slot past the last shot does
                 // nothing.
-                shotBoxes[i].Click += delegate { int pos = shotStart + idx; if (games[selected].shots != null && pos < games[selected].shots.Length) new ScreenshotViewer(games[selected].shots[pos]).ShowDialog(this); };
+                shotBoxes[i].Click += delegate { int pos = shotStart + idx; if (selected >= 0 && games[selected].shots != null && pos < games[selected].shots.Length) using (var viewer = new ScreenshotViewer(games[selected].shots[pos])) viewer.ShowDialog(this); };
             }
             prevBtn = new Label {
                 Text = "‹", ForeColor = gold, Font = new Font("Segoe UI", 18f, FontStyle.Bold),
@@ -463,8 +463,9 @@ namespace ZalnoLix
             using (Pen pn = new Pen(Color.FromArgb(isSel ? 160 : 45, 255, 212, 0), 1.2f))
                 Art.GlowOne(g, dotR, 10, pn);
 
-            TextRenderer.DrawText(g, string.IsNullOrEmpty(g2.icon) ? "🎮" : g2.icon, new Font("Segoe UI Emoji", 14f),
-                dotR, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (Font f = new Font("Segoe UI Emoji", 14f))
+                TextRenderer.DrawText(g, string.IsNullOrEmpty(g2.icon) ? "🎮" : g2.icon, f,
+                    dotR, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
             // Only game and mod entries count as installed when gamesDir/id/.version exists, and
             // this file check runs on every repaint of the row. Every other type is treated as
@@ -480,17 +481,20 @@ namespace ZalnoLix
             // The text starts 62 px in, after the 12 px tile offset, the 40 px tile and a 10 px
             // gap. Its width stops 18 px short of the row's right edge and ellipsises, so long
             // names end with an ellipsis.
-            TextRenderer.DrawText(g, g2.name, new Font("Segoe UI", 10f, FontStyle.Bold),
-                new Rectangle(r.X + 62, r.Y + 8, r.Width - 80, 22),
-                isSel ? Color.White : Color.FromArgb(225, 225, 235), TextFormatFlags.EndEllipsis);
-            TextRenderer.DrawText(g, "● " + tag, new Font("Segoe UI", 8.5f),
-                new Rectangle(r.X + 62, r.Y + 32, r.Width - 80, 18), tagC, TextFormatFlags.VerticalCenter);
+            using (Font f = new Font("Segoe UI", 10f, FontStyle.Bold))
+                TextRenderer.DrawText(g, g2.name, f,
+                    new Rectangle(r.X + 62, r.Y + 8, r.Width - 80, 22),
+                    isSel ? Color.White : Color.FromArgb(225, 225, 235), TextFormatFlags.EndEllipsis);
+            using (Font f = new Font("Segoe UI", 8.5f))
+                TextRenderer.DrawText(g, "● " + tag, f,
+                    new Rectangle(r.X + 62, r.Y + 32, r.Width - 80, 18), tagC, TextFormatFlags.VerticalCenter);
 
             // The chevron takes the rightmost 30 px of the row and is only drawn for the selected
             // game.
             if (isSel)
-                TextRenderer.DrawText(g, "›", new Font("Segoe UI", 14f, FontStyle.Bold),
-                    new Rectangle(r.Right - 30, r.Y, 26, r.Height), gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (Font f = new Font("Segoe UI", 14f, FontStyle.Bold))
+                    TextRenderer.DrawText(g, "›", f,
+                        new Rectangle(r.Right - 30, r.Y, 26, r.Height), gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }
 }

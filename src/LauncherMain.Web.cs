@@ -38,6 +38,13 @@ namespace ZalnoLix
             using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) return reader.ReadToEnd();
         }
 
+        // A server's JSON reply; any other body (an HTML page from a proxy, say) reads as an empty reply.
+        Dictionary<string, object> ParseReply(string json)
+        {
+            try { return ser.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>(); }
+            catch { return new Dictionary<string, object>(); }
+        }
+
         // A newer launcher on the server goes into latestVer, the version label and the page.
         async void CheckLauncherUpdate()
         {

@@ -22,6 +22,7 @@ namespace ZalnoLix
             {
                 try
                 {
+                    if (vws != null) vws.Dispose();
                     vws = new ClientWebSocket();
                     await vws.ConnectAsync(new Uri(url), CancellationToken.None);
                     byte[] join = Encoding.UTF8.GetBytes(ser.Serialize(new { a = "join", room = room, token = authToken }));
@@ -226,7 +227,7 @@ namespace ZalnoLix
 
         private async void AuthRequest(string path, string jsonBody, bool saveSession)
         {
-            Dictionary<string, object> reply = ser.Deserialize<Dictionary<string, object>>(await AuthPost(path, jsonBody));
+            Dictionary<string, object> reply = ParseReply(await AuthPost(path, jsonBody));
             try
             {
                 bool ok = reply.ContainsKey("ok") && (bool)reply["ok"];

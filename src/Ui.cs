@@ -31,7 +31,7 @@ public class RoundButton : Control {
         int x=18;
         if(!String.IsNullOrEmpty(Icon)){
             // The icon gets a 34px slot, and the text then moves 38px right to leave a 4px gap.
-            TextRenderer.DrawText(g,Icon,new Font("Segoe UI Emoji",Font.Size*0.9f),new Rectangle(x,0,34,Height),tc,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
+            using(var f=new Font("Segoe UI Emoji",Font.Size*0.9f))TextRenderer.DrawText(g,Icon,f,new Rectangle(x,0,34,Height),tc,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
             x+=38;
         }
         // The text width leaves an 8px right margin.
@@ -58,7 +58,7 @@ public class RatingLabel : Control {
     }
     protected override void OnPaint(PaintEventArgs e) {
         var g=e.Graphics; g.SmoothingMode=SmoothingMode.AntiAlias;
-        TextRenderer.DrawText(g,Value.ToString("0.0"),new Font("Segoe UI",12F,FontStyle.Bold),new Rectangle(0,0,34,Height),Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
+        using(var f=new Font("Segoe UI",12F,FontStyle.Bold))TextRenderer.DrawText(g,Value.ToString("0.0"),f,new Rectangle(0,0,34,Height),Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
         // Stars start 6px after the 34px number box, and their radius is 28% of the control
         // height.
         int x=34+6; float rs=Height*0.28f;
@@ -68,13 +68,13 @@ public class RatingLabel : Control {
             // Clamped to 0..1 so values above 5 fill every star and negative values leave all
             // empty.
             double frac=Math.Max(0,Math.Min(1,Value-i));
-            if(frac>=1) Star(g,cx,cy,rs,new SolidBrush(Color.FromArgb(255,212,0)));
-            else if(frac<=0) Star(g,cx,cy,rs,new SolidBrush(Color.FromArgb(60,80,80,90)));
+            if(frac>=1) using(var b=new SolidBrush(Color.FromArgb(255,212,0)))Star(g,cx,cy,rs,b);
+            else if(frac<=0) using(var b=new SolidBrush(Color.FromArgb(60,80,80,90)))Star(g,cx,cy,rs,b);
             else {
                 // The clip keeps only the left frac of the star's bounding box, so 4.8 fills 80%
                 // of the fifth star; the outline below then shows the unfilled remainder.
                 RectangleF clip=new RectangleF(cx-rs,cy-rs,rs*2*(float)frac,rs*2);
-                g.SetClip(clip); Star(g,cx,cy,rs,new SolidBrush(Color.FromArgb(255,212,0))); g.ResetClip();
+                g.SetClip(clip); using(var b=new SolidBrush(Color.FromArgb(255,212,0)))Star(g,cx,cy,rs,b); g.ResetClip();
                 using(var p=new Pen(Color.FromArgb(120,255,212,0),1.4f)){
                     using(var path=new GraphicsPath()){ PointF[] pts=new PointF[10];
                         // Rebuilds the same ten points as Star so the outline matches the

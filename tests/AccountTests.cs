@@ -42,6 +42,12 @@ namespace ZalnoLix.Tests
             {
                 Assert.True((bool)Ask(l, new { cmd = "logout" }, "auth")["logout"]);
                 Assert.Equal("Неверный логин или пароль", Ask(l, new { cmd = "authlogin", user, pass = "wrong" }, "auth")["err"]);
+                // A page that is not JSON (as a proxy in between sends) is a failed sign-in.
+                string proxied = Path.Combine(ServerFixture.Overlay, "auth", "login");
+                Directory.CreateDirectory(Path.GetDirectoryName(proxied));
+                File.WriteAllText(proxied, "<html><body>Wi-Fi login</body></html>");
+                try { Assert.Equal("Ошибка", Ask(l, new { cmd = "authlogin", user, pass = "pw" }, "auth")["err"]); }
+                finally { File.Delete(proxied); }
                 Assert.Equal(user, Ask(l, new { cmd = "authlogin", user, pass = "pw" }, "auth")["user"]);
                 dir = l.Dir;
             }
@@ -87,6 +93,9 @@ namespace ZalnoLix.Tests
                 a.Send(new { cmd = "uplshots" });
                 Pick("6\\)", "\"" + s1 + "\" \"" + s2 + "\"");
                 Assert.Equal(2, a.Next("uplfile")["count"]);
+                // The server turns down a blank title; the picked files stay for the next try.
+                var refused = Ask(a, new { cmd = "submitgame", title = "  ", gexe = "Game.exe" }, "submitdone");
+                Assert.Equal("False: Заполни название", refused["ok"] + ": " + refused["err"]);
                 Assert.Equal("start", Ask(a, new { cmd = "submitgame", title, gexe = "Game.exe" }, "submitprog")["stage"]);
                 foreach (string f in new[] { "my game.zip", "s1.png", "s2.png" }) Assert.Equal(f, a.Next("submitprog")["name"]);
                 Assert.True((bool)a.Next("submitdone")["ok"]);

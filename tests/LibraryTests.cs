@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -69,6 +70,19 @@ namespace ZalnoLix.Tests
         [Fact]
         public void ShotPagingStopsAtBothEnds()
         {
+            // With no library (the server lists no games and none are cached), a click on a slot does nothing.
+            string list = Path.Combine(ServerFixture.Overlay, "www", "games.json"), cache = Path.Combine(Path.GetTempPath(), "ZalnoLixCache", "games.json");
+            File.WriteAllText(list, "{\"games\":[]}");
+            if (File.Exists(cache)) File.Delete(cache);
+            try
+            {
+                using (var w = new Gdi())
+                {
+                    Assert.True(w.Until(() => w.Get<Label>("statusL").Text == "Сервер недоступен — попробуй позже"));
+                    w.Click(w.Get<PictureBox[]>("shotBoxes")[0]);
+                }
+            }
+            finally { File.Delete(list); }
             using (var w = new Gdi())
             {
                 Assert.True(Loaded(w));

@@ -9,7 +9,8 @@
 //   services.json    [{name,host,port}] checked by TCP connect for /api/status
 //   moderators.json  {"name":"password"}: these accounts exist from the start and may approve/reject
 // STUB_DATA=<folder>: a folder laid out like data/ whose entries win over data/, path by path
-//   (e.g. only www/launcher-version.json), so tests can change single files.
+//   (e.g. only www/launcher-version.json), so tests can change single files. A file auth/<path> there
+//   is sent as it is in place of the reply to /api/auth/<path>, as a proxy in between would answer.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net.Sockets;
@@ -109,6 +110,8 @@ app.MapPost("/api/auth/{**path}", async (string path, HttpRequest req) =>
             body[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : p.Value.ToString();
     }
     catch { }
+    var proxied = string.IsNullOrEmpty(overlay) ? "" : Path.Combine(overlay, "auth", path);
+    if (File.Exists(proxied)) return Results.Text(File.ReadAllText(proxied), "text/html; charset=utf-8");
     object reply;
     lock (store) reply = store.Auth(path, k => body.TryGetValue(k, out var v) ? v ?? "" : "");
     return reply == null ? Results.NotFound() : Results.Json(reply);

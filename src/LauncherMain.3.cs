@@ -230,7 +230,7 @@ namespace ZalnoLix
                             SendWeb(ser.Serialize(new { type = "submitprog", stage = "start" }));
                             string res = await AuthPost("submit/new", ser.Serialize(new { token = tok }));
                             var d = ParseReply(res);
-                            if (d == null || !d.ContainsKey("sid"))
+                            if (!d.ContainsKey("sid"))
                             {
                                 SendWeb(ser.Serialize(new { type = "submitdone", ok = false, err = "Сервер недоступен" }));
                                 break;

@@ -110,7 +110,7 @@ app.MapPost("/api/auth/{**path}", async (string path, HttpRequest req) =>
             body[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : p.Value.ToString();
     }
     catch { }
-    var proxied = string.IsNullOrEmpty(overlay) ? "" : Path.Combine(overlay, "auth", path);
+    var proxied = DataPath(Path.Combine("auth", path));
     if (File.Exists(proxied)) return Results.Text(File.ReadAllText(proxied), "text/html; charset=utf-8");
     object reply;
     lock (store) reply = store.Auth(path, k => body.TryGetValue(k, out var v) ? v ?? "" : "");

@@ -1,7 +1,7 @@
 /* Stand-in for the microphone behind winmm.dll, for running the launcher under mono on Linux where
  * no capture device can be had. Not Windows code and not a winmm reimplementation: only the seven
  * waveIn calls VoiceOpenMic makes, with the WAVEFORMATEX/WAVEHDR layouts AS DECLARED in
- * LauncherMain.5.cs on 64-bit (WAVEHDR is 40 bytes here, not Windows x64's 48).
+ * LauncherMain.Downloads.cs on 64-bit (WAVEHDR is 40 bytes here, not Windows x64's 48).
  * Mono resolves [DllImport("winmm.dll")] to this libwinmm.so placed beside the exe.
  * Build: gcc -shared -fPIC -O2 -o <outdir>/libwinmm.so stubs/winmm/winmm.c -lpthread
  * Samples: the 16-bit PCM WAV named by WINMM_STANDIN_WAV; silence when unset, unreadable or ended.

@@ -34,34 +34,31 @@ namespace ZalnoLix
 }
         catch {}
         }
-        {   StatusItem[] tb;
-            if (json != null) tb = (ser.Deserialize<StatusRoot>(json)??new StatusRoot()).services??new StatusItem[0];
-            else tb = new StatusItem[0];
-        statuses = tb; };
+        if (json != null) statuses = (ser.Deserialize<StatusRoot>(json)??new StatusRoot()).services??new StatusItem[0];
+        else statuses = new StatusItem[0];
         if (webReady) SendWeb(ser.Serialize(new {type="servers",items=statuses}));
         else
 {
-        ct s = new ct();
-        s.qw = this;
-        s.ctrls = new List<Control>();
-        foreach (StatusItem a in statuses)
+        StatusRows rows = new StatusRows();
+        rows.owner = this;
+        rows.ctrls = new List<Control>();
+        foreach (StatusItem service in statuses)
         {
-        cu p = new cu();
-        p.qy = s;
-        p.row = new Panel(){Width=900,Height=58,Margin=new Padding(6),BackColor=Color.FromArgb(19,19,24)};
-        p.row.Paint += new PaintEventHandler(p.qz);
-        Label b = new Label(){Text="●",ForeColor=(a.up?green:red),Font=new Font("Segoe UI",13),Location=new Point(14,0),Size=new Size(28,58),BackColor=Color.Transparent,TextAlign=ContentAlignment.MiddleCenter};
-        Label c = new Label(){Text=a.name,ForeColor=Color.White,Font=new Font("Segoe UI",10.5F),Location=new Point(46,0),AutoSize=true,BackColor=Color.Transparent};
-        Label d = new Label(){Text=(a.up?"работает":"недоступен"),ForeColor=(a.up?green:red),Font=new Font("Segoe UI",9,FontStyle.Bold),Location=new Point(760,0),AutoSize=true,BackColor=Color.Transparent};
-        d.Location=new Point(p.row.Width-d.Width-20,0);
-        p.row.Controls.Add(b);
-        p.row.Controls.Add(c);
-        p.row.Controls.Add(d);
-        s.ctrls.Add(p.row);
+        StatusRow entry = new StatusRow();
+        entry.row = new Panel(){Width=900,Height=58,Margin=new Padding(6),BackColor=Color.FromArgb(19,19,24)};
+        entry.row.Paint += new PaintEventHandler(entry.Draw);
+        Label dot = new Label(){Text="●",ForeColor=(service.up?green:red),Font=new Font("Segoe UI",13),Location=new Point(14,0),Size=new Size(28,58),BackColor=Color.Transparent,TextAlign=ContentAlignment.MiddleCenter};
+        Label name = new Label(){Text=service.name,ForeColor=Color.White,Font=new Font("Segoe UI",10.5F),Location=new Point(46,0),AutoSize=true,BackColor=Color.Transparent};
+        Label state = new Label(){Text=(service.up?"работает":"недоступен"),ForeColor=(service.up?green:red),Font=new Font("Segoe UI",9,FontStyle.Bold),Location=new Point(760,0),AutoSize=true,BackColor=Color.Transparent};
+        state.Location=new Point(entry.row.Width-state.Width-20,0);
+        entry.row.Controls.Add(dot);
+        entry.row.Controls.Add(name);
+        entry.row.Controls.Add(state);
+        rows.ctrls.Add(entry.row);
         }
-        Label q = new Label(){Text="Все сервера работают 24/7 на Dell PowerEdge T30",ForeColor=mute,Font=new Font("Segoe UI",8.5F),Location=new Point(12,4),AutoSize=true,BackColor=Color.Transparent};
-        s.ctrls.Add(q);
-        Invoke(new MethodInvoker(s.qx));
+        Label note = new Label(){Text="Все сервера работают 24/7 на Dell PowerEdge T30",ForeColor=mute,Font=new Font("Segoe UI",8.5F),Location=new Point(12,4),AutoSize=true,BackColor=Color.Transparent};
+        rows.ctrls.Add(note);
+        Invoke(new MethodInvoker(rows.Show));
 }
 }
         catch {}
@@ -72,24 +69,23 @@ namespace ZalnoLix
         if (webReady) SendWeb(ser.Serialize(new {type="news",items=news}));
         else
 {
-        cv id = new cv();
-        id.ra = this;
-        id.ctrls = new List<Control>();
-        foreach (NewsItem t in news)
+        NewsCards cards = new NewsCards();
+        cards.owner = this;
+        cards.ctrls = new List<Control>();
+        foreach (NewsItem item in news)
         {
-        cw card = new cw();
-        card.rc = id;
+        NewsCard card = new NewsCard();
         card.cardP = new Panel(){Width=900,Height=112,Margin=new Padding(6),BackColor=Color.FromArgb(19,19,24)};
-        card.cardP.Paint += new PaintEventHandler(card.rd);
-        Label u = new Label(){Text=t.date,ForeColor=Color.FromArgb(200,165,30),Font=new Font("Consolas",8.5F),Location=new Point(18,10),AutoSize=true,BackColor=Color.Transparent};
-        Label v = new Label(){Text=t.title,ForeColor=gold,Font=new Font("Segoe UI",11.5F,FontStyle.Bold),Location=new Point(18,32),AutoSize=true,BackColor=Color.Transparent};
-        Label body = new Label(){Text=t.text,ForeColor=Color.FromArgb(200,200,210),Font=new Font("Segoe UI",9.5F),Location=new Point(18,62),Size=new Size(850,42),BackColor=Color.Transparent};
-        card.cardP.Controls.Add(u);
-        card.cardP.Controls.Add(v);
+        card.cardP.Paint += new PaintEventHandler(card.Draw);
+        Label date = new Label(){Text=item.date,ForeColor=Color.FromArgb(200,165,30),Font=new Font("Consolas",8.5F),Location=new Point(18,10),AutoSize=true,BackColor=Color.Transparent};
+        Label title = new Label(){Text=item.title,ForeColor=gold,Font=new Font("Segoe UI",11.5F,FontStyle.Bold),Location=new Point(18,32),AutoSize=true,BackColor=Color.Transparent};
+        Label body = new Label(){Text=item.text,ForeColor=Color.FromArgb(200,200,210),Font=new Font("Segoe UI",9.5F),Location=new Point(18,62),Size=new Size(850,42),BackColor=Color.Transparent};
+        card.cardP.Controls.Add(date);
+        card.cardP.Controls.Add(title);
         card.cardP.Controls.Add(body);
-        id.ctrls.Add(card.cardP);
+        cards.ctrls.Add(card.cardP);
         }
-        Invoke(new MethodInvoker(id.rb));
+        Invoke(new MethodInvoker(cards.Show));
 }
 }
         catch {}

@@ -216,32 +216,30 @@ namespace ZalnoLix
         }
 
         // LoadStatus's helpers: they put the built rows into the servers and news pages.
-        sealed class ct
+        sealed class StatusRows
         {
-            public LauncherMain qw;
+            public LauncherMain owner;
             public List<Control> ctrls;
-            public void qx() { qw.srvList.Controls.Clear(); qw.srvList.Controls.AddRange(ctrls.ToArray()); }
+            public void Show() { owner.srvList.Controls.Clear(); owner.srvList.Controls.AddRange(ctrls.ToArray()); }
         }
 
-        sealed class cu
+        sealed class StatusRow
         {
-            public ct qy;
             public Panel row;
-            public void qz(object s, PaintEventArgs e) { PaintCard(e.Graphics, row); }
+            public void Draw(object s, PaintEventArgs e) { PaintCard(e.Graphics, row); }
         }
 
-        sealed class cv
+        sealed class NewsCards
         {
-            public LauncherMain ra;
+            public LauncherMain owner;
             public List<Control> ctrls;
-            public void rb() { ra.newsList.Controls.Clear(); ra.newsList.Controls.AddRange(ctrls.ToArray()); }
+            public void Show() { owner.newsList.Controls.Clear(); owner.newsList.Controls.AddRange(ctrls.ToArray()); }
         }
 
-        sealed class cw
+        sealed class NewsCard
         {
-            public cv rc;
             public Panel cardP;
-            public void rd(object s, PaintEventArgs e) { PaintCard(e.Graphics, cardP); }
+            public void Draw(object s, PaintEventArgs e) { PaintCard(e.Graphics, cardP); }
         }
 
         static void PaintCard(Graphics g, Control c)

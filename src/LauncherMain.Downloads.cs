@@ -106,8 +106,8 @@ namespace ZalnoLix
         ZipFile.ExtractToDirectory(zipFile,folder);
         string curPath=Application.ExecutablePath;
         string curDir=Path.GetDirectoryName(curPath);
-        string bat2=Path.Combine(Path.GetTempPath(),"solnoria_update.bat");
-        File.WriteAllText(bat2,
+        string bat=Path.Combine(Path.GetTempPath(),"solnoria_update.bat");
+        File.WriteAllText(bat,
                    "@echo off\r\n"+
                    "timeout /t 2 /nobreak >nul\r\n"+
                    "taskkill /f /im ZalnoLix.exe >nul 2>&1\r\n"+
@@ -117,8 +117,8 @@ namespace ZalnoLix
                    "start \"\" \""+curPath+"\"\r\n"+
                    "rd /s /q \""+folder+"\"\r\n"+
                    "del \"%~f0\"\r\n");
-        var p2=new ProcessStartInfo(bat2){CreateNoWindow=true,UseShellExecute=false};
-        Process.Start(p2);
+        var startInfo=new ProcessStartInfo(bat){CreateNoWindow=true,UseShellExecute=false};
+        Process.Start(startInfo);
         Application.Exit();
 }
         catch (Exception ex) { owner.SetStatus("Ошибка обновления: "+ex.Message); }
@@ -127,21 +127,20 @@ namespace ZalnoLix
 
         async Task<string> DownloadString(string url,int timeoutMs)
         {
-        HttpWebRequest rt = (HttpWebRequest)WebRequest.Create(url);
-        rt.Timeout=timeoutMs;
-        rt.ReadWriteTimeout=timeoutMs;
-        rt.Proxy=null;
-        rt.AutomaticDecompression=DecompressionMethods.GZip;
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+        request.Timeout=timeoutMs;
+        request.ReadWriteTimeout=timeoutMs;
+        request.Proxy=null;
+        request.AutomaticDecompression=DecompressionMethods.GZip;
         // Timeout does not cover an asynchronous request, so the wait for the answer is cut here.
-        Task<WebResponse> rv = rt.GetResponseAsync();
-        if (await Task.WhenAny(rv,Task.Delay(timeoutMs)) != rv) rt.Abort();
-        WebResponse ru = await rv;
-        using (Stream stream = ru.GetResponseStream())
+        Task<WebResponse> answer = request.GetResponseAsync();
+        if (await Task.WhenAny(answer,Task.Delay(timeoutMs)) != answer) request.Abort();
+        WebResponse response = await answer;
+        using (Stream stream = response.GetResponseStream())
         using (MemoryStream memoryStream = new MemoryStream())
         {
         stream.CopyTo(memoryStream);
-        string text = Encoding.UTF8.GetString(memoryStream.ToArray());
-        return text;
+        return Encoding.UTF8.GetString(memoryStream.ToArray());
         }
         }
 
@@ -156,8 +155,8 @@ namespace ZalnoLix
         {
         try
 {
-        string stext=DownloadStringSync(@base+"launcher-version.json?t="+DateTime.UtcNow.Ticks,4000).TrimStart("\uFEFF".ToCharArray());
-        Dictionary<string,object> d=ser.Deserialize<Dictionary<string,object>>(stext);
+        string versionJson=DownloadStringSync(@base+"launcher-version.json?t="+DateTime.UtcNow.Ticks,4000).TrimStart('\uFEFF');
+        Dictionary<string,object> d=ser.Deserialize<Dictionary<string,object>>(versionJson);
         if (d.ContainsKey("version")) { latest=d["version"].ToString(); break; }
 }
         catch {}
@@ -167,39 +166,38 @@ namespace ZalnoLix
         upd.Show();
         try
 {
-        WebClient sg = new WebClient();
-        sg.Proxy=null;
-        sg.DownloadProgressChanged+=delegate(object s,DownloadProgressChangedEventArgs e)
+        WebClient client = new WebClient();
+        client.Proxy=null;
+        client.DownloadProgressChanged+=delegate(object s,DownloadProgressChangedEventArgs e)
         {
         MethodInvoker mi=delegate(){upd.SetPct(e.ProgressPercentage,"Загрузка "+latest+" — "+e.ProgressPercentage+"%");};
         try { upd.Invoke(mi); } catch {}
         };
-        string sh = Path.Combine(Path.GetTempPath(),"solnoria_early_"+latest+".zip");
+        string zipFile = Path.Combine(Path.GetTempPath(),"solnoria_early_"+latest+".zip");
         TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
-        sg.DownloadFileCompleted += delegate(object s,AsyncCompletedEventArgs e){ done.TrySetResult(e.Error==null); };
-        sg.DownloadFileAsync(new Uri(baseUrl+"launcher/ZalnoLix-"+latest+".zip?v=3.1.0"),sh);
+        client.DownloadFileCompleted += delegate(object s,AsyncCompletedEventArgs e){ done.TrySetResult(e.Error==null); };
+        client.DownloadFileAsync(new Uri(baseUrl+"launcher/ZalnoLix-"+latest+".zip?v="+VERSION),zipFile);
         if (!await done.Task) { upd.Close(); return; }
         upd.SetPct(100,"Распаковка...");
-        string si=Path.Combine(Path.GetTempPath(),"solnoria_early_upd");
-        if (Directory.Exists(si)) Directory.Delete(si,true);
-        ZipFile.ExtractToDirectory(sh,si);
-        string text = Application.ExecutablePath;
-        string text2 = Path.GetDirectoryName(text);
-        string sj = Path.Combine(Path.GetTempPath(),"solnoria_early.bat");
-        File.WriteAllText(sj,
+        string folder=Path.Combine(Path.GetTempPath(),"solnoria_early_upd");
+        if (Directory.Exists(folder)) Directory.Delete(folder,true);
+        ZipFile.ExtractToDirectory(zipFile,folder);
+        string curPath = Application.ExecutablePath;
+        string curDir = Path.GetDirectoryName(curPath);
+        string bat = Path.Combine(Path.GetTempPath(),"solnoria_early.bat");
+        File.WriteAllText(bat,
                    "@echo off\r\n"+
                    "timeout /t 1 /nobreak >nul\r\n"+
                    "taskkill /f /im ZalnoLix.exe >nul 2>&1\r\n"+
                    "taskkill /f /im \"Solnoria Gaming Launcher.exe\" >nul 2>&1\r\n"+
                    "timeout /t 1 /nobreak >nul\r\n"+
-                   "xcopy /y /e \""+si+"\\*\" \""+text2+"\\\" >nul\r\n"+
-                   "start \"\" \""+text+"\"\r\n"+
-                   "rd /s /q \""+si+"\"\r\n"+
+                   "xcopy /y /e \""+folder+"\\*\" \""+curDir+"\\\" >nul\r\n"+
+                   "start \"\" \""+curPath+"\"\r\n"+
+                   "rd /s /q \""+folder+"\"\r\n"+
                    "del \"%~f0\"\r\n");
         upd.SetPct(100,"Перезапуск...");
-        string fileName=sj;
-        ProcessStartInfo sn=new ProcessStartInfo(fileName){CreateNoWindow=true,UseShellExecute=false};
-        Process.Start(sn);
+        ProcessStartInfo startInfo=new ProcessStartInfo(bat){CreateNoWindow=true,UseShellExecute=false};
+        Process.Start(startInfo);
         Application.Exit();
 }
         catch { try{upd.Close();}catch{} }

@@ -35,10 +35,10 @@ namespace ZalnoLix
                 var spath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json");
                 if (File.Exists(spath))
                 {
-                    var pst = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(spath));
+                    var settings = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(spath));
                     // gamesDir is replaced only when the saved folder still exists. A missing
                     // file, bad JSON or missing key keeps the default.
-                    if (pst.ContainsKey("gamesDir") && Directory.Exists(pst["gamesDir"].ToString())) gamesDir = pst["gamesDir"].ToString();
+                    if (settings.ContainsKey("gamesDir") && Directory.Exists(settings["gamesDir"].ToString())) gamesDir = settings["gamesDir"].ToString();
                 }
             }
             catch { }
@@ -107,7 +107,7 @@ namespace ZalnoLix
             titleBar.Resize += delegate { placeWin(); }; placeWin();
             // Sending WM_NCLBUTTONDOWN with HTCAPTION lets Windows move the form as if its caption
             // were dragged. It is skipped while maximized.
-            Action<Control> drag = c => c.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left) { if (WindowState == FormWindowState.Maximized) return; ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } };
+            Action<Control> drag = c => c.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left) { if (WindowState == FormWindowState.Maximized) return; ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)2, IntPtr.Zero); } };
             drag(titleBar);
 
             topNav = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.FromArgb(14, 10, 8) };
@@ -167,17 +167,17 @@ namespace ZalnoLix
                             // px; at 175 px it rises 18·e⁻¹ ≈ 6.6 px.
                             float d = (mnX - pk) / 175f; float lift = 18 * (float)Math.Exp(-d * d); float py = mnY - 10 - lift;
                             if (!pf) { gp.AddLine(mnX - 2, py - 14, Math.Max(0, prev), py - 14); pf = true; prev = mnX - 2; }
-                            gp.AddCurve(new PointF[] { new PointF((float)prev, 55), new PointF(mnX - 30, 45), new PointF(mnX - 18, py), new PointF(mnX, py) });
+                            gp.AddCurve(new PointF[] { new PointF(prev, 55), new PointF(mnX - 30, 45), new PointF(mnX - 18, py), new PointF(mnX, py) });
                             prev = mnX + 20;
                         }
-                        gp.AddLine((float)prev, 34, topNav.Width, 34); gp.CloseFigure();
-                        using (var plavF = new SolidBrush(Color.FromArgb((int)ridge[3], 255, 168, 0))) g.FillPath(plavF, gp);
-                        using (var plav = new Pen(Color.FromArgb(150, 255, 192, 0), 1.5f)) g.DrawPath(plav, gp);
+                        gp.AddLine(prev, 34, topNav.Width, 34); gp.CloseFigure();
+                        using (var ridgeFill = new SolidBrush(Color.FromArgb((int)ridge[3], 255, 168, 0))) g.FillPath(ridgeFill, gp);
+                        using (var ridgePen = new Pen(Color.FromArgb(150, 255, 192, 0), 1.5f)) g.DrawPath(ridgePen, gp);
                         gp.Dispose();
                     }
                 }
                 // A 50×50 coconut centred on the active tab's X, 78 px above its anchor Y.
-                if (topActive >= 0) { var pk = TabAnchor(topActive); Art.DrawCoconut(g, new Rectangle(pk.X - 25, (int)pk.Y - 78, 50, 50), false, 255); }
+                if (topActive >= 0) { var pk = TabAnchor(topActive); Art.DrawCoconut(g, new Rectangle(pk.X - 25, pk.Y - 78, 50, 50), false, 255); }
             };
             Controls.Add(topNav);
             topNav.Paint += delegate(object s, PaintEventArgs e) { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -254,7 +254,7 @@ namespace ZalnoLix
             var probes = bases.Select(async b => {
                 // Strip a leading byte-order mark so the serializer sees the JSON starting with
                 // its first brace.
-                try { var gj = await DownloadString(b + "games.json?t=" + DateTime.UtcNow.Ticks, 9000); var root = ser.Deserialize<GamesRoot>(gj.TrimStart('\uFEFF'));
+                try { var json = await DownloadString(b + "games.json?t=" + DateTime.UtcNow.Ticks, 9000); var root = ser.Deserialize<GamesRoot>(json.TrimStart('\uFEFF'));
                     if (root != null && root.games != null && root.games.Length > 0)
                         return new KeyValuePair<string, GamesRoot>(b, root);
                 } catch (Exception ex) { File.AppendAllText(@"C:\Users\Public\ZalnoLix\web.log", "RACE ERR " + b + ": " + ex.Message + Environment.NewLine); }
@@ -272,8 +272,8 @@ namespace ZalnoLix
                     SetStatus("Готов к запуску!");
                     // кэшим библиотеку — если все базы лягут, лаунчер откроется из кэша
                     try {
-                        var ccDir = Path.Combine(Path.GetTempPath(), "ZalnoLixCache"); Directory.CreateDirectory(ccDir);
-                        File.WriteAllText(Path.Combine(ccDir, "games.json"), ser.Serialize(r.Value));
+                        var cacheDir = Path.Combine(Path.GetTempPath(), "ZalnoLixCache"); Directory.CreateDirectory(cacheDir);
+                        File.WriteAllText(Path.Combine(cacheDir, "games.json"), ser.Serialize(r.Value));
                     } catch {}
                     break;
                 }
@@ -283,9 +283,9 @@ namespace ZalnoLix
                 try {
                     var cached = Path.Combine(Path.GetTempPath(), "ZalnoLixCache", "games.json");
                     if (File.Exists(cached)) {
-                        var cr = ser.Deserialize<GamesRoot>(File.ReadAllText(cached));
-                        if (cr != null && cr.games != null && cr.games.Length > 0) {
-                            games = new List<GameInfo>(cr.games);
+                        var cachedRoot = ser.Deserialize<GamesRoot>(File.ReadAllText(cached));
+                        if (cachedRoot != null && cachedRoot.games != null && cachedRoot.games.Length > 0) {
+                            games = new List<GameInfo>(cachedRoot.games);
                             SetStatus("Офлайн-режим — библиотека из кэша");
                         }
                     }

@@ -113,9 +113,9 @@ namespace ZalnoLix
                             // The index comes from the page, so it is range-checked against the
                             // selected game's screenshots. A missing "idx" throws and drops the
                             // command.
-                            int a = Convert.ToInt32(msg["idx"]);
-                            if (a >= 0 && a < games[selected].shots.Length)
-                                OpenShotsDir(new string[] { games[selected].shots[a] });
+                            int idx = Convert.ToInt32(msg["idx"]);
+                            if (idx >= 0 && idx < games[selected].shots.Length)
+                                OpenShotsDir(new string[] { games[selected].shots[idx] });
                         }
                         break;
                     case "update":

@@ -432,7 +432,7 @@ namespace ZalnoLix
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
-            GameInfo g2 = games[e.Index];
+            GameInfo game = games[e.Index];
             // The highlight follows the selected field, not e.State, so the row drawn as selected
             // is the game on display even when the list's own selection differs.
             bool isSel = (e.Index == selected), isHover = (e.Index == hoverIdx);
@@ -455,7 +455,7 @@ namespace ZalnoLix
             }
 
             // Icon tile with glow
-            Color dot = ParseColor(g2.color, Color.FromArgb(60, 60, 70));
+            Color dot = ParseColor(game.color, Color.FromArgb(60, 60, 70));
             // The 40 px tile is centred vertically in the row: (56 - 40) / 2 = 8 px from its top.
             Rectangle dotR = new Rectangle(r.X + 12, r.Y + (r.Height - 40) / 2, 40, 40);
             using (SolidBrush bd = new SolidBrush(Color.FromArgb(235, 20, 20, 26)))
@@ -464,25 +464,25 @@ namespace ZalnoLix
                 Art.GlowOne(g, dotR, 10, pn);
 
             using (Font f = new Font("Segoe UI Emoji", 14f))
-                TextRenderer.DrawText(g, string.IsNullOrEmpty(g2.icon) ? "🎮" : g2.icon, f,
+                TextRenderer.DrawText(g, string.IsNullOrEmpty(game.icon) ? "🎮" : game.icon, f,
                     dotR, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
             // Only game and mod entries count as installed when gamesDir/id/.version exists, and
             // this file check runs on every repaint of the row. Every other type is treated as
             // installed.
-            bool ins = (g2.type == "game" || g2.type == "mod") ? File.Exists(Path.Combine(gamesDir, g2.id, ".version")) : true;
+            bool ins = (game.type == "game" || game.type == "mod") ? File.Exists(Path.Combine(gamesDir, game.id, ".version")) : true;
             string tag; Color tagC;
             // Any type other than game, mod, server or soon falls through to the browser tag.
-            if (g2.type == "game" || g2.type == "mod") { tag = ins ? "Установлена" : "Не установлена"; tagC = ins ? green : mute; }
-            else if (g2.type == "server") { tag = "Сервер 24/7"; tagC = Color.FromArgb(120, 200, 255); }
-            else if (g2.type == "soon") { tag = "Скоро"; tagC = Color.FromArgb(220, 170, 60); }
+            if (game.type == "game" || game.type == "mod") { tag = ins ? "Установлена" : "Не установлена"; tagC = ins ? green : mute; }
+            else if (game.type == "server") { tag = "Сервер 24/7"; tagC = Color.FromArgb(120, 200, 255); }
+            else if (game.type == "soon") { tag = "Скоро"; tagC = Color.FromArgb(220, 170, 60); }
             else { tag = "В браузере"; tagC = Color.FromArgb(120, 200, 255); }
 
             // The text starts 62 px in, after the 12 px tile offset, the 40 px tile and a 10 px
             // gap. Its width stops 18 px short of the row's right edge and ellipsises, so long
             // names end with an ellipsis.
             using (Font f = new Font("Segoe UI", 10f, FontStyle.Bold))
-                TextRenderer.DrawText(g, g2.name, f,
+                TextRenderer.DrawText(g, game.name, f,
                     new Rectangle(r.X + 62, r.Y + 8, r.Width - 80, 22),
                     isSel ? Color.White : Color.FromArgb(225, 225, 235), TextFormatFlags.EndEllipsis);
             using (Font f = new Font("Segoe UI", 8.5f))

@@ -283,7 +283,6 @@ namespace ZalnoLix
                 using (MemoryStream buffer = new MemoryStream())
                 {
                     input.CopyTo(buffer);
-                    string answer = Encoding.UTF8.GetString(buffer.ToArray()).TrimStart('\uFEFF');
                 }
             }
             catch
